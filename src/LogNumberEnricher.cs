@@ -1,0 +1,19 @@
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+
+
+namespace Decisions.Logging
+{
+    public class LogNumberEnricher : ILogEventEnricher
+    {
+        private long currentLogEntryNumber = 0;
+        public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
+        {
+            // Increments first, so numbering starts at 1.
+            currentLogEntryNumber ++;
+            // Keeps any LogNumber the event already has.
+            logEvent.AddPropertyIfAbsent(propertyFactory.CreateProperty("LogNumber", currentLogEntryNumber));
+        }
+    }
+}
