@@ -132,6 +132,7 @@ namespace Decisions.Logging
             if (!string.IsNullOrEmpty(serilogDebug))
             {
                 // The path is relative, so it resolves against the process working directory.
+                Directory.CreateDirectory("./Logs");
                 SelfLog.Enable(msg => File.AppendAllText("./Logs/Serilog.txt", msg));
             }
 

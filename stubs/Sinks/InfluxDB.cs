@@ -1,0 +1,24 @@
+// Stand-in for the package Serilog.Sinks.InfluxDB, which the NuGet registry here does not serve:
+// only WriteTo.InfluxDB(...), writing InfluxDB 1.x line protocol.
+using Serilog.Configuration;
+using System;
+using System.Linq;
+using System.Net.Http;
+
+namespace Serilog
+{
+    public static class InfluxDBLoggerConfigurationExtensions
+    {
+        /// <summary>
+        /// Writes each event as a point of measurement "log", tagged with source and level.
+        /// </summary>
+        public static LoggerConfiguration InfluxDB(this LoggerSinkConfiguration sinkConfiguration, string source, string address, string dbName, string username, string password)
+        {
+            var url = $"{address.TrimEnd('/')}/write?db={Uri.EscapeDataString(dbName)}&u={Uri.EscapeDataString(username)}&p={Uri.EscapeDataString(password)}";
+            return sinkConfiguration.Sink(new HttpPostSink(url, batch => new StringContent(string.Join("\n", batch.Select(e =>
+                $"log,source={EscapeTag(source)},level={e.Level} message=\"{e.RenderMessage().Replace("\\", "\\\\").Replace("\"", "\\\"")}\" {HttpPostSink.UnixNanoseconds(e)}")))), new BatchingOptions());
+        }
+
+        private static string EscapeTag(string value) => value.Replace(",", "\\,").Replace("=", "\\=").Replace(" ", "\\ ");
+    }
+}
