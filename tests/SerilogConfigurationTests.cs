@@ -23,7 +23,10 @@ namespace Decisions.Logging.Tests
         public void AddToLoggerConfiguration(LoggerConfiguration loggerConfiguration, string shortFileName) => throw new InvalidOperationException("provider failed");
     }
 
-    public class NoParameterlessConstructorProvider(int unused) : RecordingProvider;
+    public class NoParameterlessConstructorProvider : RecordingProvider
+    {
+        public NoParameterlessConstructorProvider(int unused) { }
+    }
 
     public class RecordingProvider : ISerilogSinkProvider
     {

@@ -2,6 +2,7 @@
 // only WriteTo.LokiHttp(...) and the types that it is configured with, pushing JSON to Loki.
 using Serilog.Configuration;
 using Serilog.Sinks.Loki;
+using Serilog.Sinks.Loki.Labels;
 using System;
 using System.Linq;
 using System.Net.Http.Json;
@@ -21,7 +22,7 @@ namespace Serilog
             {
                 streams = batch.GroupBy(e => e.Level).Select(level => new
                 {
-                    stream = config.LogLabelProvider.Labels.ToDictionary(l => l.Key, l => l.Value).Append(new("level", level.Key.ToString())).ToDictionary(),
+                    stream = config.LogLabelProvider.Labels.Append(new LokiLabel("level", level.Key.ToString())).ToDictionary(l => l.Key, l => l.Value),
                     values = level.Select(e => new[] { HttpPostSink.UnixNanoseconds(e).ToString(), e.RenderMessage() })
                 })
             })), new BatchingOptions());
