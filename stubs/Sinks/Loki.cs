@@ -25,7 +25,7 @@ namespace Serilog
                     stream = config.LogLabelProvider.Labels.Append(new LokiLabel("level", level.Key.ToString())).ToDictionary(l => l.Key, l => l.Value),
                     values = level.Select(e => new[] { HttpPostSink.UnixNanoseconds(e).ToString(), e.RenderMessage() })
                 })
-            })), new BatchingOptions());
+            })), new BatchingOptions { EagerlyEmitFirstEvent = false });
         }
     }
 }
