@@ -1,5 +1,6 @@
 // Part of the stand-ins for Serilog.Sinks.InfluxDB and Serilog.Sinks.Loki, which the NuGet
 // registry here does not serve: sends each batch of events as one HTTP POST.
+using Serilog.Configuration;
 using Serilog.Core;
 using Serilog.Events;
 using System;
@@ -12,6 +13,10 @@ namespace Serilog
     internal class HttpPostSink(string url, Func<IReadOnlyCollection<LogEvent>, HttpContent> content) : IBatchedLogEventSink
     {
         private static readonly HttpClient client = new HttpClient();
+
+        // The first event waits for its batch too, so a logger's events go in one request.
+        public static LoggerConfiguration WriteTo(LoggerSinkConfiguration sinkConfiguration, string url, Func<IReadOnlyCollection<LogEvent>, HttpContent> content) =>
+            sinkConfiguration.Sink(new HttpPostSink(url, content), new BatchingOptions { EagerlyEmitFirstEvent = false });
 
         public static long UnixNanoseconds(LogEvent logEvent) => (logEvent.Timestamp.UtcTicks - DateTimeOffset.UnixEpoch.UtcTicks) * 100;
 

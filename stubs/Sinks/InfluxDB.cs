@@ -16,7 +16,7 @@ namespace Serilog
         public static LoggerConfiguration InfluxDB(this LoggerSinkConfiguration sinkConfiguration, string source, string address, string dbName, string username, string password)
         {
             var url = $"{address.TrimEnd('/')}/write?db={Uri.EscapeDataString(dbName)}&u={Uri.EscapeDataString(username)}&p={Uri.EscapeDataString(password)}";
-            return sinkConfiguration.Sink(new HttpPostSink(url, batch => new StringContent(string.Join("\n", batch.Select(e => Point(source, e))))), new BatchingOptions { EagerlyEmitFirstEvent = false });
+            return HttpPostSink.WriteTo(sinkConfiguration, url, batch => new StringContent(string.Join("\n", batch.Select(e => Point(source, e)))));
         }
 
         // Line protocol: a tag value escapes commas, equals signs and spaces; a string field

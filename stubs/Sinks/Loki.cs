@@ -18,14 +18,14 @@ namespace Serilog
         public static LoggerConfiguration LokiHttp(this LoggerSinkConfiguration sinkConfiguration, Func<LokiSinkConfiguration> configure)
         {
             var config = configure();
-            return sinkConfiguration.Sink(new HttpPostSink($"{config.LokiUrl.TrimEnd('/')}/loki/api/v1/push", batch => JsonContent.Create(new
+            return HttpPostSink.WriteTo(sinkConfiguration, $"{config.LokiUrl.TrimEnd('/')}/loki/api/v1/push", batch => JsonContent.Create(new
             {
                 streams = batch.GroupBy(e => e.Level).Select(level => new
                 {
                     stream = config.LogLabelProvider.Labels.Append(new LokiLabel("level", level.Key.ToString())).ToDictionary(l => l.Key, l => l.Value),
                     values = level.Select(e => new[] { HttpPostSink.UnixNanoseconds(e).ToString(), e.RenderMessage() })
                 })
-            })), new BatchingOptions { EagerlyEmitFirstEvent = false });
+            }));
         }
     }
 }
