@@ -1,6 +1,7 @@
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
+using System.Threading;
 
 
 namespace Decisions.Logging
@@ -11,9 +12,9 @@ namespace Decisions.Logging
         public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
         {
             // Increments first, so numbering starts at 1.
-            currentLogEntryNumber ++;
+            var logEntryNumber = Interlocked.Increment(ref currentLogEntryNumber);
             // Keeps any LogNumber the event already has.
-            logEvent.AddPropertyIfAbsent(propertyFactory.CreateProperty("LogNumber", currentLogEntryNumber));
+            logEvent.AddPropertyIfAbsent(propertyFactory.CreateProperty("LogNumber", logEntryNumber));
         }
     }
 }

@@ -135,6 +135,11 @@ namespace Decisions.Logging.Tests
             ((IDisposable)logger).Dispose();
 
             Assert.Equal("1 99 3 ", Read("app.log"));
+
+            var parallel = ConfigureFromEnvironmentVariables("parallel.log", false, outputTemplate: "{LogNumber} ", configuration: new LoggerConfiguration().Enrich.With(new LogNumberEnricher()));
+            Parallel.For(0, 10000, i => parallel.Information("event"));
+            ((IDisposable)parallel).Dispose();
+            Assert.Equal(Enumerable.Range(1, 10000), Read("parallel.log").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).OrderBy(n => n));
         }
 
         [Fact]
